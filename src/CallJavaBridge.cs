@@ -150,7 +150,7 @@ public class CallJavaBridge : MonoBehaviour {
 		
 		// The query is built from key=value pairs joined by "&". GetAndroidPreAd splits it on
 		// those same characters, so a value containing "&" or "=" is cut apart.
-		myuserParams = myAppName + "&" + myuserParams;
+		myuserParams = "&" + myuserParams;
 		
 		this.myQuery = "own_apps="+myOwnApps+"&app_ver="+myBundleIdentifierAndroid+"&app_name="+myAppName+myuserParams;
 		
