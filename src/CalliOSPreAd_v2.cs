@@ -5,8 +5,9 @@ using System.Collections.Generic;
 using System.Collections;
 
 /// <summary>
-/// iOS variant of the startup ad screen. Start only fills in defaults and ensures the global object
-/// exists. The ad request, redirect and launch report run as coroutines.
+/// iOS variant of the startup ad screen. Start fills in defaults, ensures the global object exists,
+/// works out the parameters and starts the ad request and the launch report as coroutines. Every
+/// way out, the redirect included, continues to nextLevel: there is no post-roll on iOS.
 /// </summary>
 public class CalliOSPreAd_v2 : MonoBehaviour {
 	public bool printDebug = false;
@@ -57,9 +58,12 @@ public class CalliOSPreAd_v2 : MonoBehaviour {
 	//This function is called when the object starts out and allows initialization
 	// -------------------------------------------------------
 	void Start () {
-		// Disabling does not return here, so the rest of Start still runs once on other platforms.
-		if(Application.platform != RuntimePlatform.IPhonePlayer && Application.platform != RuntimePlatform.OSXEditor)
+		// On any other platform the component disables itself and stops here, so that no ad and
+		// no report run.
+		if(Application.platform != RuntimePlatform.IPhonePlayer && Application.platform != RuntimePlatform.OSXEditor){
 			this.enabled = false;
+			return;
+		}
 		
 		if(printDebug) Debug.Log("-------START CAlliOSPreAd_v2------");
 		
@@ -103,6 +107,9 @@ public class CalliOSPreAd_v2 : MonoBehaviour {
 			
 		}
 		
+		GetAllParameters();
+		StartCoroutine(CalliOSPreAd());
+		StartCoroutine(ReportAppOpenToQualatra());
 	}
 	
 	/// <summary>
@@ -127,6 +134,8 @@ public class CalliOSPreAd_v2 : MonoBehaviour {
 		myPreADUrl = myPreADUrl.Replace("§§§", myAppName);
 		myRedirectURL = myRedirectURL.Replace("§§§", myAppName);
 		myCheckUrl = myCheckUrl.Replace("§§§", myAppName);
+		
+		this.postQuery = "app_ver="+myBundleIdentifierIphone+"&app_name="+myAppName+"&r_adtype="+requestedAdType;
 	}
 
 	IEnumerator CalliOSPreAd () {
@@ -180,6 +189,54 @@ public class CalliOSPreAd_v2 : MonoBehaviour {
 	
 	void OnGUI () {
 		
+		if(preAdImage){
+			
+			savedTime = 0;
+			
+			GUI.DrawTexture(new Rect (0,0,Screen.width,Screen.height ), preAdImage, ScaleMode.ScaleToFit, false);
+			
+			// Fully transparent buttons over the image act as tap zones, as on Android: the top one
+			// opens the ad and the bottom one skips. In landscape they are the two halves; in
+			// portrait line 415 of the image, scaled to fit, divides them.
+			float openHeight = Screen.height/2;
+			float skipTop = Screen.height/2;
+			if (Screen.width <= Screen.height){
+				this.myProportion = Math.Min((float)Screen.height / (float)preAdImage.height, (float)Screen.width / (float)preAdImage.width);
+				this.calculatePosition = ((Screen.height / 2) - ((preAdImage.height / 2))*this.myProportion);
+				openHeight = calculatePosition + 415*this.myProportion;
+				skipTop = calculatePosition + 416*this.myProportion;
+			}
+			
+			GUI.color = new Color(1.0f, 1.0f, 1.0f, 0.0f);
+			
+			//OPEN AD
+			if ( GUI.Button(new Rect(0, 0, Screen.width, openHeight), "1 Button") ) {
+				StartCoroutine(getRedirect(this.myRedirectURL, myPictureName));
+			}
+			
+			if ( GUI.Button(new Rect(0, skipTop, Screen.width, Screen.height ), "2 Button") ) {
+				Application.LoadLevelAsync(nextLevel);
+			}
+		}else{ // LOADING TEXTURE
+			
+			this.myProportion = Math.Min((float)Screen.height / (float)this.loadingImage.height, (float)Screen.width / (float)this.loadingImage.width);
+			
+			Matrix4x4 holdMatrix = GUI.matrix;
+			
+			// Steps 30 degrees every 0.1 s of real time.
+			if (savedTime < Time.realtimeSinceStartup){
+				this.rotAngle = (this.rotAngle + 30.0f) % 360.0f;
+				savedTime = Time.realtimeSinceStartup + 0.1f;
+			}
+			
+			GUIUtility.RotateAroundPivot(this.rotAngle, new Vector2(Screen.width/2, Screen.height/2));
+			
+			// The spinner is drawn centred, at one fifth of its fitted size.
+			float size = this.myProportion/5;
+			GUI.DrawTexture(new Rect (Screen.width/2f - this.loadingImage.width/2f * size, Screen.height/2f - this.loadingImage.height/2f * size, this.loadingImage.width * size, this.loadingImage.height * size), this.loadingImage);
+			
+			GUI.matrix = holdMatrix;
+		}
 	}// GUI
 	
 	
@@ -198,12 +255,13 @@ public class CalliOSPreAd_v2 : MonoBehaviour {
         }
 		
 		if(printDebug) Debug.Log("PREAD YES DOWNLOAD--------------------------------. myURL.uri.ToString() === >>> "+myURL.uri.ToString());
-		// Every outcome of this branch, and of the else below, ends by loading nextLevel.
+		// Every outcome ends by loading nextLevel; the else below first opens the store link.
 		if( (myURL.exception != null && !myURL.exception.ToString().Contains("System.Net.Sockets.SocketException: No such host is known")) || !myURL.isDone){
 			Application.LoadLevelAsync(nextLevel);
 		}else {
 			
 			string itunesURL = (myURL.uri.ToString());
+			Application.OpenURL(itunesURL);
 			Application.LoadLevelAsync(nextLevel);
 		}
 	}
