@@ -2,6 +2,7 @@
 // the component named by the first argument, starts the stand-in ad server, and runs the player
 // loop at about 60 frames a second while it reads commands from standard input.
 using System.Collections.Concurrent;
+using System.Reflection;
 using UnityEngine;
 
 public static class Program {
@@ -57,7 +58,7 @@ public static class Program {
 		prefab.AddComponent(typeof(GlobalVariables));
 		Component component = adScreen.AddComponent(type);
 		foreach (var setting in settings)
-			if (type.GetField(setting.Key) is var field && field != null)
+			if (type.GetField(setting.Key) is FieldInfo field)
 				field.SetValue(component, Convert.ChangeType(setting.Value, field.FieldType));
 		type.GetField("GlobalVariables")?.SetValue(component, prefab);
 		type.GetField("loadingImage").SetValue(component, new Texture2D(256, 256, TextureFormat.RGB24, false) { name = "loading image" });
