@@ -22,13 +22,13 @@ public static class AdServer {
 		HttpRequest request = context.Request;
 		IFormCollection form = request.HasFormContentType ? await request.ReadFormAsync() : FormCollection.Empty;
 		Console.WriteLine("ad server: " + request.Method + " " + request.GetDisplayUrl() + " " + string.Join("&", form.Select(f => f.Key + "=" + f.Value)));
-		string path = request.Path.Value, ad = "adgame";
+		string path = request.Path.Value, image = Path.Combine(AppContext.BaseDirectory, Path.GetFileName(path));
 		if (path.EndsWith("/pread.pl") || path.EndsWith("/postad.pl")) {
-			context.Response.Redirect("http://" + request.Host + "/ads/" + ad + (form["r_adtype"] == "l" ? "_landscape" : "") + ".png");
-		} else if (path.StartsWith("/ads/") && File.Exists(Path.Combine(AppContext.BaseDirectory, path[5..]))) {
-			await context.Response.SendFileAsync(Path.Combine(AppContext.BaseDirectory, path[5..]));
+			context.Response.Redirect("http://" + request.Host + "/ads/adgame" + (form["r_adtype"] == "l" ? "_landscape" : "") + ".png");
+		} else if (path.StartsWith("/ads/") && File.Exists(image)) {
+			await context.Response.SendFileAsync(image);
 		} else if (path.EndsWith("/redirect.pl")) {
-			ad = request.QueryString.Value.TrimStart('?').Replace(".png", "");
+			string ad = request.QueryString.Value.TrimStart('?').Replace(".png", "");
 			context.Response.Redirect(path.StartsWith("/android/") ? "market://details?id=com.example." + ad : "itms-apps://apps.example/app/" + ad);
 		} else if (path.EndsWith("/detect.pl")) {
 			await context.Response.WriteAsync("OK");
