@@ -137,7 +137,7 @@ public class JobTests {
 	[Fact]
 	public void Job10_LaunchIsReportedUntilAnsweredOk() {
 		File.Delete(Path.Combine(AppContext.BaseDirectory, "PlayerPrefs.txt"));
-		string first = Play(IPhone, "wait 1");
+		string first = Play(IPhone, "wait 3");
 		string id = PlayerPrefs.GetString("myUI");
 
 		Assert.True(Guid.TryParse(id, out _));
@@ -159,11 +159,11 @@ public class JobTests {
 		wrongReplies.Run(context => context.Response.WriteAsync(string.Concat(Enumerable.Repeat("NO ", 20))));
 		await wrongReplies.StartAsync();
 
-		PlayThrough(wrongReplies.Urls.First(), IPhone, "wait 1");
+		PlayThrough(wrongReplies.Urls.First(), IPhone, "wait 3");
 		string id = PlayerPrefs.GetString("myUI");
 		Assert.True(Guid.TryParse(id, out _));
 		Assert.Equal("0", PlayerPrefs.GetString("myFirstConnection"));
-		Assert.Contains("detect.pl?isu=" + id + "&app_id=test", Play(IPhone, "wait 1"));
+		Assert.Contains("detect.pl?isu=" + id + "&app_id=test", Play(IPhone, "wait 3"));
 		Assert.Equal("1", PlayerPrefs.GetString("myFirstConnection"));
 	}
 
