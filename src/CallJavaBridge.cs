@@ -71,9 +71,7 @@ public class CallJavaBridge : MonoBehaviour {
 			
 		if(myBundleIdentifierAndroid == string.Empty){
 			Debug.LogWarning("NO myBundleIdentifierAndroid in CallJavaBridge.cs FOUND!!!! - Setting id to standard id.");
-			if(myBundleIdentifierAndroid == string.Empty){
-				myBundleIdentifierAndroid = "com.example.preadplugintest";
-			}
+			myBundleIdentifierAndroid = "com.example.preadplugintest";
 		}
 		
 		if(myAppVersion == string.Empty){
@@ -83,22 +81,16 @@ public class CallJavaBridge : MonoBehaviour {
 		
 		if(myBundleVersion == string.Empty){
 			Debug.LogWarning("NO myBundleVersion in CallJavaBridge.cs FOUND!!!! - Setting id to standard id.");
-			if(myBundleVersion == string.Empty){
-				myBundleVersion = "1.0";
-			}
+			myBundleVersion = "1.0";
 		}
-			if(myBundleVersionCode == 0){
+		if(myBundleVersionCode == 0){
 			Debug.LogWarning("NO myBundleVersionCode in CallJavaBridge.cs FOUND!!!! - Setting id to standard id.");
-			if(myBundleVersionCode == 0){
-				myBundleVersionCode = 0;
-			}
+			myBundleVersionCode = 0;
 		}
 		
 		if(myAppName == string.Empty){
 			Debug.LogWarning("NO myAppName in CallJavaBridge.cs FOUND!!!! - Setting id to standard id.");
-			if(myAppName == string.Empty){
-				myAppName = "Test";
-			}
+			myAppName = "Test";
 		}
 		
 		// The persistent global object records whether this screen already ran in this process. If
@@ -114,7 +106,7 @@ public class CallJavaBridge : MonoBehaviour {
 			prePostAd = "pread";
 		}else{
 			prePostAd = "postad";
-		};
+		}
 		
 		// Must come before the placeholder replacement below, so the postad URLs also get the app
 		// name.

@@ -71,9 +71,7 @@ public class CalliOSPreAd_v2 : MonoBehaviour {
 			
 		if(myBundleIdentifierIphone == string.Empty){
 			Debug.LogWarning("NO myBundleIdentifierIphone in CalliOSPreAd_v2.cs FOUND!!!! - Setting id to standard id.");
-			if(myBundleIdentifierIphone == string.Empty){
-				myBundleIdentifierIphone = "com.example.gadgets.test";
-			}
+			myBundleIdentifierIphone = "com.example.gadgets.test";
 		}
 		
 		if(myAppVersion == string.Empty){
@@ -83,16 +81,12 @@ public class CalliOSPreAd_v2 : MonoBehaviour {
 		
 		if(myBundleVersion == string.Empty){
 			Debug.LogWarning("NO myBundleVersion in CalliOSPreAd_v2.cs FOUND!!!! - Setting id to standard id.");
-			if(myBundleVersion == string.Empty){
-				myBundleVersion = "1.0";
-			}
+			myBundleVersion = "1.0";
 		}
 		
 		if(myAppName == string.Empty){
 			Debug.LogWarning("NO myAppName in CalliOSPreAd_v2.cs FOUND!!!! - Setting id to standard id.");
-			if(myAppName == string.Empty){
-				myAppName = "Test";
-			}
+			myAppName = "Test";
 		}
 		
 		// Creates the persistent global object only if it is absent. Unlike the Android screen,
