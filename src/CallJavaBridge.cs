@@ -134,11 +134,9 @@ public class CallJavaBridge : MonoBehaviour {
 		GameObject.Find("_KC Global Variable - do not destroy").GetComponent<GlobalVariables>().global_app_name = myAppName;
 		
 		// The native javabridge strings are read as ANSI.
-		System.IntPtr _my_own_apps = getOwnApps();
-		string myOwnApps = System.Runtime.InteropServices.Marshal.PtrToStringAnsi (_my_own_apps);
+		string myOwnApps = Marshal.PtrToStringAnsi(getOwnApps());
 		
-		System.IntPtr _my_userParams = getUserParams();
-		string myuserParams = System.Runtime.InteropServices.Marshal.PtrToStringAnsi (_my_userParams);
+		string myuserParams = Marshal.PtrToStringAnsi(getUserParams());
 		
 		// The query is built from key=value pairs joined by "&". GetAndroidPreAd splits it on
 		// those same characters, so a value containing "&" or "=" is cut apart.

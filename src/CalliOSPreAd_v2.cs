@@ -254,8 +254,7 @@ public class CalliOSPreAd_v2 : MonoBehaviour {
 			Application.LoadLevelAsync(nextLevel);
 		}else {
 			
-			string itunesURL = (myURL.uri.ToString());
-			Application.OpenURL(itunesURL);
+			Application.OpenURL(myURL.uri.ToString());
 			Application.LoadLevelAsync(nextLevel);
 		}
 	}
@@ -263,8 +262,7 @@ public class CalliOSPreAd_v2 : MonoBehaviour {
 	public static string GetUniqueIdentifier ()
 	{
 		// Returns a new random GUID on each call; the caller must store it to keep a stable id.
-		string uniqueID = System.Guid.NewGuid ().ToString ();
-		return uniqueID;
+		return System.Guid.NewGuid ().ToString ();
 	}
 	
 	IEnumerator ReportAppOpenToQualatra() {

@@ -74,7 +74,6 @@ public class CalliOsPreAd : MonoBehaviour {
 	
 	public static string GetUniqueIdentifier ()
 	{
-		string uniqueID = System.Guid.NewGuid ().ToString ();
-		return uniqueID;
+		return System.Guid.NewGuid ().ToString ();
 	}
 }
