@@ -181,10 +181,10 @@ public class CallJavaBridge : MonoBehaviour {
 		
 		
 		// Each pair becomes one form field. A segment without "=" throws on parameterSplit[1].
-		string[] postArray = postQuery.Split("&"[0]);
+		string[] postArray = postQuery.Split('&');
 		
 		foreach(string parameter in postArray){
-			string[] parameterSplit = parameter.Split("="[0]);	
+			string[] parameterSplit = parameter.Split('=');	
 
 			if(parameterSplit[0]!=string.Empty){
 				form.AddField(parameterSplit[0], parameterSplit[1]);
@@ -214,8 +214,8 @@ public class CallJavaBridge : MonoBehaviour {
 			// The last path segment of the request URI is later sent as the redirect query.
 			myPictureName = myURL.uri.OriginalString;
 			
-			int cutIndex = myPictureName.Length - (myPictureName.LastIndexOf("/")+1);
-			myPictureName = myPictureName.Substring(myPictureName.LastIndexOf("/")+1, cutIndex);
+			int nameLength = myPictureName.Length - (myPictureName.LastIndexOf("/")+1);
+			myPictureName = myPictureName.Substring(myPictureName.LastIndexOf("/")+1, nameLength);
 			
 			preAdImage = new Texture2D(320, 480, TextureFormat.RGB24, false);
 			preAdImage.LoadImage(myURL.response.Bytes);

@@ -142,10 +142,10 @@ public class CalliOSPreAd_v2 : MonoBehaviour {
 		GameObject.Find("_KC Global Variable - do not destroy").GetComponent<GlobalVariables>().global_app_query = postQuery;
 		
 		if(printDebug) Debug.Log("4-----------postQuery----------- "+postQuery);
-		string[] postArray = postQuery.Split("&"[0]);
+		string[] postArray = postQuery.Split('&');
 		
 		foreach(string parameter in postArray){
-			string[] parameterSplit = parameter.Split("="[0]);	
+			string[] parameterSplit = parameter.Split('=');	
 
 			// Empty keys are skipped, for example the one from a trailing "&". A segment without
 			// "=" throws on parameterSplit[1].
@@ -172,8 +172,8 @@ public class CalliOSPreAd_v2 : MonoBehaviour {
 			
 			myPictureName = myURL.uri.OriginalString;
 			
-			int cutIndex = myPictureName.Length - (myPictureName.LastIndexOf("/")+1);
-			myPictureName = myPictureName.Substring(myPictureName.LastIndexOf("/")+1, cutIndex);
+			int nameLength = myPictureName.Length - (myPictureName.LastIndexOf("/")+1);
+			myPictureName = myPictureName.Substring(myPictureName.LastIndexOf("/")+1, nameLength);
 
 			//Load image from response
 			preAdImage = new Texture2D(320, 480, TextureFormat.RGB24, false);
@@ -282,11 +282,11 @@ public class CalliOSPreAd_v2 : MonoBehaviour {
 			// Needs global_app_query to be set already; a null value would throw here.
 			if(GameObject.Find("_KC Global Variable - do not destroy").GetComponent<GlobalVariables>().global_app_query.Contains("user_id")){
 				
-				string myList = GameObject.Find("_KC Global Variable - do not destroy").GetComponent<GlobalVariables>().global_app_query;
-				string[] queryArray = myList.Split("&"[0]);
+				string myGlobalQuery = GameObject.Find("_KC Global Variable - do not destroy").GetComponent<GlobalVariables>().global_app_query;
+				string[] queryArray = myGlobalQuery.Split('&');
 				
 				foreach(string parameter in queryArray){
-					string[] parameterSplit = parameter.Split("="[0]);	
+					string[] parameterSplit = parameter.Split('=');	
 					if(parameterSplit[0]=="user_id"){
 						myUniqueIdentifier = parameterSplit[1];
 					}
