@@ -42,7 +42,7 @@ public class JobTests {
 	private static GlobalVariables Global() => GameObject.Find("_KC Global Variable - do not destroy")?.GetComponent<GlobalVariables>();
 
 	[Fact]
-	public void Job1_PreRollAdIsAskedWithTheQueryAndDrawn() {
+	public void PreRollAdIsAskedWithTheQueryAndDrawn() {
 		setenv("JAVABRIDGE_OWN_APPS", "com.example.one", 1);
 		setenv("JAVABRIDGE_USER_PARAMS", "user_id=42&lang=en", 1);
 		string output = Play(Android + " myAppName=My_Game-2&", "wait 2");
@@ -58,7 +58,7 @@ public class JobTests {
 	}
 
 	[Fact]
-	public void Job1_AdServerDownContinuesAtOnce() {
+	public void AdServerDownContinuesAtOnce() {
 		string output = PlayThrough("http://127.0.0.1:1", Android, "wait 1");
 
 		Assert.DoesNotContain("shows image", output);
@@ -66,7 +66,7 @@ public class JobTests {
 	}
 
 	[Fact]
-	public void Job2_TapAboveLine415OpensTheStoreLinkAndContinues() {
+	public void TapAboveLine415OpensTheStoreLinkAndContinues() {
 		string output = Play(Android, "wait 2", "tap 320 910", "wait 1");
 
 		Assert.Contains(AndroidAd + "pread/redirect.pl?adgame.png", output);
@@ -75,7 +75,7 @@ public class JobTests {
 	}
 
 	[Fact]
-	public void Job3_TapBelowLine415Continues() {
+	public void TapBelowLine415Continues() {
 		string output = Play(Android, "wait 2", "tap 320 930", "wait 0.5");
 
 		Assert.DoesNotContain("opens", output);
@@ -83,7 +83,7 @@ public class JobTests {
 	}
 
 	[Fact]
-	public void Job4_SecondVisitShowsThePostRollAndQuits() {
+	public void SecondVisitShowsThePostRollAndQuits() {
 		string output = Play(Android, "wait 2", "back", "wait 0.5", "load 0", "wait 2", "tap 320 930", "wait 1");
 
 		Assert.Contains(AndroidAd + "postad/postad.pl", output);
@@ -91,7 +91,7 @@ public class JobTests {
 	}
 
 	[Fact]
-	public void Job5_PremiumAppAsksNoAdAndContinues() {
+	public void PremiumAppAsksNoAdAndContinues() {
 		string output = Play(Android + " premiumApp=true", "wait 0.5");
 
 		Assert.DoesNotContain("ad server", output);
@@ -100,7 +100,7 @@ public class JobTests {
 	}
 
 	[Fact]
-	public void Job6_ResumeMakesThePostRollContinue() {
+	public void ResumeMakesThePostRollContinue() {
 		string output = Play(Android, "wait 2", "tap 320 930", "load 0", "wait 2", "pause", "resume", "back", "wait 0.5");
 
 		Assert.Contains(AndroidAd + "postad/postad.pl", output);
@@ -109,13 +109,13 @@ public class JobTests {
 	}
 
 	[Fact]
-	public void Job7_AndroidScreenDoesNothingOnOtherPlatforms() {
+	public void AndroidScreenDoesNothingOnOtherPlatforms() {
 		Assert.Equal("level 0 loaded\nCallJavaBridge disabled\n", Play("CallJavaBridge platform=LinuxPlayer nextLevel=1", "wait 0.5"));
 		Assert.Null(Global());
 	}
 
 	[Fact]
-	public void Job8_IosPreRollAdIsAskedAndSkipped() {
+	public void IosPreRollAdIsAskedAndSkipped() {
 		string output = Play(IPhone, "wait 2", "tap 500 500", "wait 0.5");
 
 		Assert.Contains("warning: NO myAppName", output);
@@ -127,7 +127,7 @@ public class JobTests {
 	}
 
 	[Fact]
-	public void Job9_IosTapInTheTopHalfOpensTheStoreLinkAndContinues() {
+	public void IosTapInTheTopHalfOpensTheStoreLinkAndContinues() {
 		string output = Play(IPhone, "wait 2", "tap 500 100", "wait 1");
 
 		Assert.Contains("opens itms-apps://apps.example/app/adgame\n", output);
@@ -135,7 +135,7 @@ public class JobTests {
 	}
 
 	[Fact]
-	public void Job10_LaunchIsReportedUntilAnsweredOk() {
+	public void LaunchIsReportedUntilAnsweredOk() {
 		File.Delete(Path.Combine(AppContext.BaseDirectory, "PlayerPrefs.txt"));
 		string first = Play(IPhone, "wait 3");
 		string id = PlayerPrefs.GetString("myUI");
@@ -148,7 +148,7 @@ public class JobTests {
 	}
 
 	[Fact]
-	public async Task Job10_ShortStoredIdIsReplacedAndAnotherReplyIsTriedAgain() {
+	public async Task ShortStoredIdIsReplacedAndAnotherReplyIsTriedAgain() {
 		File.Delete(Path.Combine(AppContext.BaseDirectory, "PlayerPrefs.txt"));
 		PlayerPrefs.SetString("myUI", "123456789");
 		WebApplicationBuilder builder = WebApplication.CreateSlimBuilder();
@@ -168,19 +168,19 @@ public class JobTests {
 	}
 
 	[Fact]
-	public void Job11_IosScreenDoesNothingOnOtherPlatforms() {
+	public void IosScreenDoesNothingOnOtherPlatforms() {
 		Assert.Equal("level 0 loaded\nCalliOSPreAd_v2 disabled\n", Play("CalliOSPreAd_v2 platform=Android nextLevel=1", "wait 0.5"));
 		Assert.Null(Global());
 	}
 
 	[Fact]
-	public void Job12_OlderIosComponentStaysEnabledOnlyOnIosAndTheEditors() {
+	public void OlderIosComponentStaysEnabledOnlyOnIosAndTheEditors() {
 		Assert.Equal("level 0 loaded\n", Play("CalliOsPreAd platform=WindowsEditor", "wait 0.1"));
 		Assert.Equal("level 0 loaded\nCalliOsPreAd disabled\n", Play("CalliOsPreAd platform=Android", "wait 0.1"));
 	}
 
 	[Fact]
-	public void Job13_EachCallGivesANewGuid() {
+	public void EachCallGivesANewGuid() {
 		foreach (Func<string> identifier in new Func<string>[] { CalliOsPreAd.GetUniqueIdentifier, CalliOSPreAd_v2.GetUniqueIdentifier }) {
 			string first = identifier();
 			Assert.True(Guid.TryParse(first, out _));
